@@ -3,7 +3,10 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using BepInEx.Configuration;
 using BetterReadyUp.Example;
+using RiskOfOptions;
+using RiskOfOptions.Options;
 using RoR2;
 using TMPro;
 using UnityEngine;
@@ -24,6 +27,7 @@ for (int i = 0; i < args.Length; i++)
 }
 
 var lobby = new Lobby(solo ? 1 : playerCount, solo, riskOfOptions);
+if (riskOfOptions) ShowOptions();
 lobby.OpenLobby();
 lobby.Wait(0);
 Show();
@@ -60,8 +64,18 @@ while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
         case "gameover":
             lobby.GameOver();
             break;
+        case "option":
+            // option SECTION/KEY VALUE: moves that slider, or sets that checkbox, on the options page.
+            int space = argument.LastIndexOf(' ');
+            string name = space < 0 ? argument : argument.Substring(0, space), value = argument.Substring(space + 1);
+            BaseOption option = ModSettingsManager.pages.TryGetValue("com.telberia.betterreadyup", out ModPage options) ? options.options.FirstOrDefault(o => SettingName(o) == name) : null;
+            if (option is IntSliderOption slider && int.TryParse(value, out int number)) slider.Move(number);
+            else if (option is CheckBoxOption box && bool.TryParse(value, out bool ticked)) box.Tick(ticked);
+            else { Console.WriteLine($"No option '{name}' on the options page takes '{value}'."); continue; }
+            ShowOptions();
+            break;
         default:
-            Console.WriteLine($"Unknown command '{words[0]}'. Commands: ready, vote NAME, force, wait SECONDS, lang CODE, gameover, quit.");
+            Console.WriteLine($"Unknown command '{words[0]}'. Commands: ready, vote NAME, force, wait SECONDS, lang CODE, gameover, option SECTION/KEY VALUE, quit.");
             continue;
     }
     lobby.Wait(0);
@@ -92,6 +106,27 @@ void Show()
     if (!vote) return;
     Console.WriteLine((vote == lobby.gameOverVote ? "Return vote: " : "Ready vote: ") + string.Join(", ", Enumerable.Range(0, vote.GetVoteCount()).Select(i => vote.GetVote(i)).Select(v => v.networkUserObject.name + (v.receivedVote ? " voted" : " not voted"))));
     Console.WriteLine($"  timer {(vote.timerIsActive ? $"running, {vote.timer:0.0} s left" : "stopped")}; starts {vote.timerStartCondition}, timeout {vote.timeoutDuration} s, minimum {vote.minimumTimeBeforeProcessing} s, change {vote.canChangeVote}, revoke {vote.canRevokeVote}, must time out {vote.mustTimeOut}");
+}
+
+// The plugin's options page, as Risk of Options holds it.
+void ShowOptions()
+{
+    if (!ModSettingsManager.pages.TryGetValue("com.telberia.betterreadyup", out ModPage page))
+    {
+        Console.WriteLine("Risk of Options holds no options page for the plugin.");
+        return;
+    }
+    Console.WriteLine($"Options page \"{page.name}\", icon {(page.icon ? $"{page.icon.texture.width}x{page.icon.texture.height}" : "none")}:");
+    foreach (BaseOption option in page.options)
+        Console.WriteLine(option is IntSliderOption slider
+            ? $"  {SettingName(option)}: slider {slider.config.min} to {slider.config.max}, value {slider.configEntry.Value}"
+            : $"  {SettingName(option)}: checkbox, value {((CheckBoxOption)option).configEntry.Value}");
+}
+
+static string SettingName(BaseOption option)
+{
+    ConfigEntryBase entry = option is IntSliderOption slider ? slider.configEntry : ((CheckBoxOption)option).configEntry;
+    return entry.Definition.Section + "/" + entry.Definition.Key;
 }
 
 static string Shown(GameObject obj) => obj.activeSelf ? "shown" : "hidden";
