@@ -41,12 +41,11 @@ namespace UnityEngine
 
         // A deep copy: a new GameObject with member-wise copies of the original's components and
         // copies of all its children, put last under the parent.
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
+        public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays)
         {
-            GameObject source = original as GameObject ?? (original as Component).gameObject;
-            GameObject copy = source.Copy();
+            GameObject copy = original.Copy();
             copy.transform.SetParent(parent, worldPositionStays);
-            return original is GameObject ? copy as T : copy.GetComponent(original.GetType()) as T;
+            return copy;
         }
 
         internal Object CopyMembers()
@@ -108,7 +107,6 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
