@@ -558,13 +558,13 @@ namespace BetterReadyUp
             if(isReady&&vote.timerIsActive)soloTimerHasStarted=true;
             int secondsRemaining;
             if(!isReady)
-                secondsRemaining=singleplayerCountdown.Value;
+                secondsRemaining=Mathf.CeilToInt(vote.timeoutDuration);
             else if(!vote.timerIsActive&&soloTimerHasStarted)
                 secondsRemaining=0;
             else if(vote.timerIsActive)
                 secondsRemaining=Mathf.Max(0,Mathf.CeilToInt(vote.timer-0.05f));
             else
-                secondsRemaining=singleplayerCountdown.Value;
+                secondsRemaining=Mathf.CeilToInt(vote.timeoutDuration);
             if(secondsRemaining!=lastSoloTimerSecond)
             {
                 lastSoloTimerSecond=secondsRemaining;

@@ -623,7 +623,7 @@ namespace BetterReadyUp
             int seconds;
             if (!isReady)
             {
-                seconds = singleplayerCountdown.Value;
+                seconds = Mathf.CeilToInt(vote.timeoutDuration);
             }
             else if (!vote.timerIsActive && soloTimerHasStarted)
             {
@@ -640,9 +640,9 @@ namespace BetterReadyUp
             }
             else
             {
-                // Ready, but the vote timer has not started yet, so the configured full duration
-                // is shown.
-                seconds = singleplayerCountdown.Value;
+                // Ready, but the vote timer has not started yet, so the vote's full duration is
+                // shown.
+                seconds = Mathf.CeilToInt(vote.timeoutDuration);
             }
 
             // The label is rewritten only when the whole second changes. The -1 sentinel makes the

@@ -108,6 +108,10 @@ public class LobbyTests
         {
             Assert.Equal("0:03", BoardText(lobby));
             Assert.Equal("texPlayerVoteStatus_0", BoardIcon(lobby));
+            // Moved in the lobby, the setting changes no vote, so the board keeps the vote's timeout.
+            ((ConfigEntry<int>)lobby.plugin.Config["Singleplayer", "Ready Countdown Seconds"]).Value = 10;
+            lobby.Wait(0);
+            Assert.Equal("0:03", BoardText(lobby));
             lobby.controller.readyButton.onClick.Invoke();
             lobby.Wait(0.5f);
             Assert.Equal("0:03", BoardText(lobby));
