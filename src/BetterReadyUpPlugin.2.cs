@@ -715,13 +715,13 @@ namespace BetterReadyUp
             // GetWorldCorners returns bottom-left, top-left, top-right, bottom-right, so averaging
             // corners 0 and 3 gives the midpoint of the ready button's bottom edge, not its
             // centre.
-            Vector3 center=(corners[0]+corners[3])*0.5f;
+            Vector3 bottomCenter=(corners[0]+corners[3])*0.5f;
             Vector3 up=corners[1]-corners[0];
             Vector3 right=corners[3]-corners[0];
             // The clone is centred 1.21 button-heights below that bottom edge. With a 60-unit-tall
             // ready button, the centre sits about 72.6 units below it, leaving room for the
             // clone's own half-height.
-            Vector3 worldCenter=center-up*1.21f;
+            Vector3 worldCenter=bottomCenter-up*1.21f;
             // The corners are in world space, so position and extents are converted into the root
             // canvas's local space. That is the space the clone's anchoredPosition and size use.
             Vector3 localCenter=forceReadyCanvasRect.InverseTransformPoint(worldCenter);

@@ -802,20 +802,19 @@ namespace BetterReadyUp
             Vector3[] corners = new Vector3[4];
             ready.GetWorldCorners(corners);
             // Unity returns world corners in the order bottom-left, top-left, top-right,
-            // bottom-right. That makes readyCenter the midpoint of the bottom edge, readyRight the
-            // left edge (the button's height) and readyUp the bottom edge (its width). The rest of
-            // this block goes by those vectors, not by their names.
-            Vector3 readyCenter = (corners[0] + corners[3]) * 0.5f;
-            Vector3 readyRight = corners[1] - corners[0];
-            Vector3 readyUp = corners[3] - corners[0];
+            // bottom-right. That makes readyBottomCenter the midpoint of the bottom edge, readyUp
+            // the left edge (the button's height) and readyRight the bottom edge (its width).
+            Vector3 readyBottomCenter = (corners[0] + corners[3]) * 0.5f;
+            Vector3 readyUp = corners[1] - corners[0];
+            Vector3 readyRight = corners[3] - corners[0];
             // For an unrotated 200x50 READY button at canvas scale 1, this point lies 1.21 * 50 =
-            // 60.5 units from the bottom-edge midpoint, against the direction of the left edge.
-            Vector3 leftCenter = readyCenter - readyRight * 1.21f;
-            Vector3 local = forceReadyCanvasRect.InverseTransformPoint(leftCenter);
-            // width is taken from readyUp (the bottom edge) and height from readyRight (the left
+            // 60.5 units below the bottom-edge midpoint.
+            Vector3 cloneCenter = readyBottomCenter - readyUp * 1.21f;
+            Vector3 local = forceReadyCanvasRect.InverseTransformPoint(cloneCenter);
+            // width is taken from readyRight (the bottom edge) and height from readyUp (the left
             // edge). With the 200x50 example, the clone is sized 200 wide and 50 * 0.72 = 36 tall.
-            Vector3 width = forceReadyCanvasRect.InverseTransformVector(readyUp);
-            Vector3 height = forceReadyCanvasRect.InverseTransformVector(readyRight);
+            Vector3 width = forceReadyCanvasRect.InverseTransformVector(readyRight);
+            Vector3 height = forceReadyCanvasRect.InverseTransformVector(readyUp);
             // Anchors and pivot were centred when the clone was made, so the canvas-local x/y is
             // used directly as the anchored position.
             forceReadyRect.anchoredPosition = new Vector2(local.x, local.y);
