@@ -394,10 +394,9 @@ namespace BetterReadyUp
             if (!self.readyButton.gameObject.activeSelf) { self.readyButton.gameObject.SetActive(true); }
             if (self.unreadyButton && self.unreadyButton.gameObject != self.readyButton.gameObject && self.unreadyButton.gameObject.activeSelf) { self.unreadyButton.gameObject.SetActive(false); }
             bool hideReady = RoR2Application.isInSinglePlayer && singleplayerCountdown.Value == 0;
-            bool ready = self.IsClientReady();
-            bool interactable = !(hideReady && ready);
-            if (self.readyButton.interactable != interactable) { self.readyButton.interactable = interactable; }
             bool isReady = self.IsClientReady();
+            bool interactable = !(hideReady && isReady);
+            if (self.readyButton.interactable != interactable) { self.readyButton.interactable = interactable; }
             UpdateReadyAppearance(self, isReady);
             if (RoR2Application.isInSinglePlayer)
             {
@@ -460,10 +459,10 @@ namespace BetterReadyUp
                 originalLabel = readyLabel ? readyLabel.text : null;
             }
             bool hideReady = RoR2Application.isInSinglePlayer && singleplayerCountdown.Value == 0;
-            string label_ = isReady ? GetTranslatedText("Unready") : originalLabel;
+            string desiredLabel = isReady ? GetTranslatedText("Unready") : originalLabel;
             // The label is compared every frame, so text put back by the game is corrected right
             // away. Colours and sprite change only when the ready state flips.
-            if (readyLabel && !(hideReady && isReady) && readyLabel.text != label_) { readyLabel.SetText(label_, true); }
+            if (readyLabel && !(hideReady && isReady) && readyLabel.text != desiredLabel) { readyLabel.SetText(desiredLabel, true); }
             // lastReadyState is null after a restore, so the first call after capture always
             // applies the style.
             if (lastReadyState.HasValue && lastReadyState.Value == isReady)
@@ -500,7 +499,7 @@ namespace BetterReadyUp
                 }
                 if (readyLabel && !(hideReady && isReady))
                 {
-                    readyLabel.SetText(label_, true);
+                    readyLabel.SetText(desiredLabel, true);
                 }
             }
         }
